@@ -28,7 +28,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             out var scrollView);
         _scrollContent = scroll;
         _scrollView = scrollView;
-        Stretch(scrollView.gameObject);
+        Stretch(scrollView.gameObject, 0f, 0f, 0f, 0f);
         ConfigureScroll(scroll, scrollView);
 
         var controls = Card("DealerReports.CustomControls", scroll, 225f);
@@ -302,7 +302,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
                      "NDR.HourMinus", "NDR.HourPlus", "NDR.MinuteMinus", "NDR.MinutePlus" })
         {
             if (!_buttons.TryGetValue(name, out var parts)) continue;
-            parts.Text.text = name switch
+            parts.Label.text = name switch
             {
                 "NDR.StockMinus" => "−", "NDR.StockPlus" => "+", "NDR.StockMinusFive" => "−5",
                 "NDR.StockPlusFive" => "+5", "NDR.HourMinus" => "−", "NDR.HourPlus" => "+",
@@ -318,7 +318,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         if (_schedule != null) _schedule.text = Short(mod.PhoneScheduleStatus, 145);
         if (_notice != null) _notice.text = Short(mod.PhoneNotice, 100);
         // The label is rewritten on every refresh, whatever text the button was created with.
-        if (_buttons.TryGetValue("NDR.Test", out var testButton)) testButton.Text.text = "REFRESH DASHBOARD NOW";
+        if (_buttons.TryGetValue("NDR.Test", out var testButton)) testButton.Label.text = "REFRESH DASHBOARD NOW";
     }
 
     private void RenderFinancialGraph(NightlyDealerReportsMod mod)

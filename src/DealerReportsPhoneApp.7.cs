@@ -21,7 +21,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     /// </summary>
     private void RefreshSummaryTab(NightlyDealerReportsMod mod, List<DealerDashboardView> dealers)
     {
-        if (_tab != Tab.Summary)
+        if (_tab != ActiveTab.Overview)
             return;
         var selected = dealers.FirstOrDefault(d => d.Key == _selectedDealerKey);
         if (_summarySales != null)
@@ -140,12 +140,12 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
 
         Button("NDR.DealerPrevious", _portraitHero.transform, 0.025f, 0.125f, 51f, 60f, 34, () => StepDealer(-1), Lime);
         Button("NDR.DealerNext", _portraitHero.transform, 0.875f, 0.975f, 51f, 60f, 34, () => StepDealer(1), Lime);
-        if (_buttons.TryGetValue("NDR.DealerPrevious", out var left)) left.label.text = "‹";
-        if (_buttons.TryGetValue("NDR.DealerNext", out var right)) right.label.text = "›";
+        if (_buttons.TryGetValue("NDR.DealerPrevious", out var left)) left.Label.text = "‹";
+        if (_buttons.TryGetValue("NDR.DealerNext", out var right)) right.Label.text = "›";
         Button("NDR.DealerPicker", _portraitHero.transform, 0.26f, 0.74f, 113f, 43f, 25, ToggleDealerMenu, Lime);
         // The indexer throws if the picker button was not registered under this id, so this line
         // must stay after the Button call above.
-        _heroName = _buttons["NDR.DealerPicker"].label;
+        _heroName = _buttons["NDR.DealerPicker"].Label;
 
         _heroIndex = Text("DealerReports.HeroIndex", "", _portraitHero.transform, TransitionSeconds, 0.76f, 152f, 23f, 17, Muted, FontStyle.Normal, TextAnchor.MiddleCenter);
         _heroDots = Text("DealerReports.HeroDots", "", _portraitHero.transform, 0.34f, 0.66f, 176f, 15f, 18, Lime, FontStyle.Bold, TextAnchor.MiddleCenter);

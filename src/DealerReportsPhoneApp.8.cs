@@ -8,7 +8,6 @@ using S1API.PhoneApp;
 using S1API.UI;
 using S1API.Utils;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace NightlyDealerReports;
@@ -39,7 +38,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     /// Maps a dealer's display name to the embedded portrait asset name. Dealers not listed here
     /// have no portrait entry.
     /// </summary>
-    private static readonly (string Dealer, string Asset)[] PortraitNames =
+    private static readonly (string name, string file)[] PortraitNames =
     {
         ("Benji Coleman", "BenjiColeman"), ("Molly Presley", "MollyPresley"), ("Brad Crosby", "BradCrosby"),
         ("Jane Lucero", "JaneLucero"), ("Wei Long", "WeiLong"), ("Leo Rivers", "LeoRivers")

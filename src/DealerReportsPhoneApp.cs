@@ -4,11 +4,8 @@ using System.Linq;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using S1API.Saveables;
-using S1API.Entities;
 using S1API.UI;
 using S1API.Utils;
-using S1API.Delivery;
 using S1API.PhoneApp;
 namespace NightlyDealerReports;
 public sealed partial class DealerReportsPhoneApp : PhoneApp

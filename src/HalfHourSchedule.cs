@@ -1,4 +1,3 @@
-using S1API;
 
 namespace NightlyDealerReports;
 

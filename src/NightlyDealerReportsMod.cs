@@ -1490,6 +1490,53 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
     }
 
     /// <summary>
+    /// Turns one completed player-dealer contract into a sale on the ledger. Both sale hooks end
+    /// here for one deal, so a key already seen is not recorded again.
+    /// </summary>
+    private void RecordSale(object contract, object? dealer = null, string? buyerName = null)
+    {
+        ResolveReportingTypes();
+        if (!_hasSave) AttachToLoadedSession();
+        if (!_hasSave || !TryGetGameTime(out int rawDay, out int hhmm))
+        {
+            TrackingDiagnostic("Completed deal seen without a loaded save or game time; not recorded.", true);
+            return;
+        }
+        dealer ??= Read(contract, "Dealer") ?? Read(contract, "dealer") ?? Read(contract, "AssignedDealer");
+        if (dealer is null || !IsPlayerDealer(dealer)) return;
+        // The clock is observed first, so a deal after 07:00 lands on the new sales day.
+        long minute = ObserveBusinessTime(rawDay, hhmm);
+        string dealerKey = DealerKey(dealer);
+        string key = FirstString(contract, "GUID", "guid");
+        if (key.Length == 0) key = dealerKey + "|" + rawDay + "|" + hhmm;
+        if (_seen.Contains(key)) return;
+        var products = Elements(Read(Read(contract, "ProductList"), "entries"))
+            .Select(e => new ProductRecord { Product = ResolveProductName(FirstString(e, "ProductID")), Quantity = Int(Read(e, "Quantity")) })
+            .ToList();
+        object? payment = Read(contract, "Payment");
+        bool grossKnown = payment != null && TryDec(payment, out _);
+        decimal gross = Dec(payment);
+        object? cut = Read(dealer, "Cut");
+        decimal? share = cut != null && TryDec(cut, out decimal cutFraction) ? gross - gross * cutFraction : null;
+        string customer = CustomerDeals.HasRealName(buyerName) ? buyerName!.Trim() : ResolveBuyerName(contract, dealer);
+        if (!CustomerDeals.HasRealName(customer)) customer = "Unknown";
+        _ledger.Sales.Add(new SaleRecord
+        {
+            Key = key, DealerKey = dealerKey, Customer = customer, Products = products,
+            Description = FirstString(contract, "Title"), BusinessDay = _ledger.BusinessDayId, BusinessMinute = minute,
+            Day = rawDay, Time = hhmm, Quantity = products.Sum(p => p.Quantity),
+            Gross = gross, GrossKnown = grossKnown, EstimatedPlayerShare = share
+        });
+        _seen.Add(key);
+        _recordedSales++;
+        _dashboardRevision++;
+        MarkDealerDirty(dealer);
+        string dealerName = FirstString(dealer, "fullName", "FullName", "FirstName");
+        TrackingDiagnostic($"Recorded sale: {(dealerName.Length > 0 ? dealerName : dealerKey)} -> {customer}, " +
+            (grossKnown ? Money(gross) : "gross unknown") + ".", true);
+    }
+
+    /// <summary>
     /// __args[0] is the SaveInfo-typed argument of the StartGame overload selected in
     /// TryInstallHooks.
     /// </summary>
