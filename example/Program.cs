@@ -49,7 +49,7 @@ mod.OnDeinitializeMelon();
 void Run(string[] a)
 {
     if (!usage.TryGetValue(a[0], out var u)) throw new ArgumentException($"unknown command '{a[0]}'; commands: {string.Join(", ", usage.Values)}");
-    if (a.Length != u.Split(' ').Length) throw new ArgumentException("usage: " + u);
+    if (a.Length != u.Count(c => c == '<') + 1) throw new ArgumentException("usage: " + u);
     if (a[0] is not ("load" or "wait") && TimeManager.Instance == null) throw new InvalidOperationException("no save loaded; load <slot> first");
     var time = TimeManager.Instance;
     switch (a[0])
@@ -122,7 +122,9 @@ void Run(string[] a)
             button.onClick.Invoke();
             break;
         case "show":
-            if (!app!.IsOpen()) Console.WriteLine("  the app is closed");
+            Console.WriteLine("  home icon: " + string.Join(" ", Tree(app!.AppIcon.transform)
+                .Where(t => t.gameObject.activeInHierarchy).Select(t => t.GetComponent<Text>()?.text).OfType<string>()));
+            if (!app.IsOpen()) Console.WriteLine("  the app is closed");
             else Show(app.Container.transform);
             break;
         case "wait":

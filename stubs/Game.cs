@@ -1,4 +1,4 @@
-// Stand-in for the game (Schedule I's Il2CppScheduleOne types that the mod names or reaches by
+// Stand-in for the game (its Il2CppScheduleOne types that the mod names or reaches by
 // reflection): the clock, loading and saving, dealers with their stock and cash, customers, deal
 // contracts, items, the item registry, phone notifications and the phone's home screen. Plain,
 // simple rules; the methods the mod patches are never inlined, so Harmony can patch them.
@@ -17,13 +17,15 @@ namespace Il2CppScheduleOne.GameTime
     public class TimeManager
     {
         public static TimeManager Instance { get; set; }
-        /// <summary>The clock as hhmm. A new world starts at 07:00 of day 0.</summary>
-        public int CurrentTime { get; private set; } = 700;
+
+        public TimeManager(int elapsedDays, int currentTime) { ElapsedDays = elapsedDays; CurrentTime = currentTime; }
+        /// <summary>The clock as hhmm.</summary>
+        public int CurrentTime { get; private set; }
         /// <summary>Grows by one at 00:00.</summary>
         public int ElapsedDays { get; private set; }
 
         /// <summary>One minute on. At 04:00 the player passes out and wakes at 07:00.</summary>
-        public void Tick()
+        private void Tick()
         {
             if (CurrentTime == 400) { Sleep(); return; }
             int hour = CurrentTime / 100, minute = CurrentTime % 100 + 1;
@@ -62,14 +64,19 @@ namespace Il2CppScheduleOne.Persistence
         public SaveInfo ActiveSaveInfo { get; private set; }
         public string LoadedGameFolderPath { get; private set; }
 
-        /// <summary>Starts a fresh world for the save: clock, save manager, phone, no dealers yet.</summary>
+        /// <summary>
+        /// Starts the world of the save: its saved clock (a new save starts at 07:00 of day 0), the
+        /// save manager and the phone. Only the clock is kept in a save; no dealers are hired yet.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartGame(SaveInfo info, bool allowLoadStacking = false)
+        public void StartGame(SaveInfo info)
         {
             ActiveSaveInfo = info;
             LoadedGameFolderPath = info.SavePath;
             Dealer.AllPlayerDealers.Clear();
-            TimeManager.Instance = new TimeManager();
+            string clock = Path.Combine(info.SavePath, "Time.txt");
+            int[] saved = File.Exists(clock) ? File.ReadAllText(clock).Split(' ').Select(int.Parse).ToArray() : new[] { 0, 700 };
+            TimeManager.Instance = new TimeManager(saved[0], saved[1]);
             SaveManager.Instance = new SaveManager();
             NotificationsManager.Instance = new NotificationsManager();
             HomeScreen.Instance = new HomeScreen();
@@ -84,9 +91,16 @@ namespace Il2CppScheduleOne.Persistence
         public UnityEvent onSaveStart = new();
         public UnityEvent onSaveComplete = new();
 
+        /// <summary>Writes the clock to the save folder, unless the save fails.</summary>
         public void Save()
         {
             onSaveStart.Invoke();
+            if (!SaveError)
+            {
+                string folder = LoadManager.Instance.LoadedGameFolderPath;
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "Time.txt"), TimeManager.Instance.ElapsedDays + " " + TimeManager.Instance.CurrentTime);
+            }
             onSaveComplete.Invoke();
         }
     }
@@ -137,7 +151,8 @@ namespace Il2CppScheduleOne.Economy
         public static List<Dealer> AllPlayerDealers { get; } = new();
 
         public Dealer(string firstName, string lastName, float cut) : base(firstName, lastName) { Cut = cut; }
-        public string GUID { get; } = Guid.NewGuid().ToString();
+        /// <summary>Each NPC has its own fixed GUID.</summary>
+        public string GUID => new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(ID))).ToString();
         /// <summary>The dealer's share of each payment, 0 to 1.</summary>
         public float Cut { get; }
         public float Cash { get; private set; }
