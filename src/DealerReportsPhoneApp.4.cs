@@ -18,6 +18,7 @@ using S1API.Utils;
 using Il2CppScheduleOne.Quests;
 using MelonLoader;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace NightlyDealerReports;

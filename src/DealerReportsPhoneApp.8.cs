@@ -8,6 +8,7 @@ using S1API.PhoneApp;
 using S1API.UI;
 using S1API.Utils;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace NightlyDealerReports;
