@@ -1133,9 +1133,12 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
 
     private void MarkDealerDirtyFromContract(object contract)
     {
-        object? dealer = Read(contract, "Dealer") ?? Read(contract, "dealer") ?? Read(contract, "AssignedDealer");
+        object? dealer = ContractDealer(contract);
         if (dealer != null) MarkDealerDirty(dealer);
     }
+
+    private static object? ContractDealer(object contract) =>
+        Read(contract, "Dealer") ?? Read(contract, "dealer") ?? Read(contract, "AssignedDealer");
 
     private void MarkDealerDirty(object dealer)
     {
@@ -1502,7 +1505,7 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
             TrackingDiagnostic("Completed deal seen without a loaded save or game time; not recorded.", true);
             return;
         }
-        dealer ??= Read(contract, "Dealer") ?? Read(contract, "dealer") ?? Read(contract, "AssignedDealer");
+        dealer ??= ContractDealer(contract);
         if (dealer is null || !IsPlayerDealer(dealer)) return;
         // The clock is observed first, so a deal after 07:00 lands on the new sales day.
         long minute = ObserveBusinessTime(rawDay, hhmm);
@@ -2444,7 +2447,7 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
     /// <summary>
     /// Example: 1234.5 is shown as "$1,234.50", with invariant-culture separators.
     /// </summary>
-    private static string Money(decimal d) => "$" + d.ToString("#,##0.00", CultureInfo.InvariantCulture);
+    private static string Money(decimal d) => DealerCashFormat.Display(d);
     /// <summary>
     /// Null or unconvertible input returns the fallback. Example: "abc" yields 0 unless another
     /// fallback is given.
