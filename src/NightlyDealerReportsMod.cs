@@ -2329,7 +2329,7 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
         foreach (string name in new[] { "Cash", "cash", "CashAmount", "CashHeld", "Money", "CurrentCash", "CashBalance" })
         {
             object? value = Read(dealer, name);
-            if (value != null && TryDec(value, out decimal cash)) return "Dealer holding: " + DealerCashFormat.Display(cash);
+            if (value != null && TryDec(value, out decimal cash)) return DealerCashFormat.Display(cash);
         }
         if (!_cashWarning)
         {

@@ -98,7 +98,7 @@ public class JobTests
         Assert.Equal(15, w.Mod.PhoneDealerDashboard().Single().InventoryUnits);
         benji.ChangeCash(50);
         w.Tick();
-        Assert.Equal("Dealer holding: $50.00", w.Mod.PhoneDealerDashboard().Single().CurrentCash);
+        Assert.Equal("$50.00", w.Mod.PhoneDealerDashboard().Single().CurrentCash);
     }
 
     [Fact]
