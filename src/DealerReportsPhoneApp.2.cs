@@ -230,8 +230,8 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         if (_customDealerName != null) _customDealerName.text = dealer?.Name ?? "No dealer selected";
         if (_customDealerIndex != null)
             _customDealerIndex.text = dealer == null ? "No dealers" : $"Dealer {selectedIndex + 1} of {dealers.Count}";
-        // Portraits reload only when the selected name changes. The neighbours wrap around, so
-        // index 0 of 3 shows dealer 2 on the left and dealer 1 on the right.
+        // Portraits reload only when the selected name changes or an empty list cleared them. The
+        // neighbours wrap around, so index 0 of 3 shows dealer 2 on the left and dealer 1 on the right.
         if (dealer != null && _portraitShownFor != dealer.Name)
         {
             SetPortrait(_customHeroPortrait, dealer.Name, true);
@@ -249,6 +249,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             SetPortrait(_customHeroPortrait, "", true);
             SetPortrait(_customLeftPortrait, "", false);
             SetPortrait(_customRightPortrait, "", false);
+            _portraitShownFor = "";
         }
 
         var finance = mod.PhoneDealerFinance(_selectedDealerKey);

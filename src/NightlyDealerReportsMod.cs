@@ -1069,9 +1069,10 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
         catch (Exception ex)
         {
             // UnpatchSelf removes every patch made under this Harmony id, including inventory,
-            // cash and robbery patches installed earlier. _hookFailed then stops retries for the
-            // session.
+            // cash and robbery patches installed earlier, so their flags are cleared and the
+            // update loop installs them again. _hookFailed stops sale-hook retries for the session.
             _harmony.UnpatchSelf();
+            _robberyHookInstalled = false; _inventoryHooksAttempted = false;
             _hookFailed = true;
             _lastTrackingEvent = "Hook error: see MelonLoader log (no retry this session)";
             MelonLogger.Error("Could not hook the game's API: " + ex);
