@@ -2487,12 +2487,12 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
         {
             var t = obj.GetType();
             // Property first, then field; any reflection failure reads as null.
-            const BindingFlags pub = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             // Non-public members are included. A property that returns null also falls through to
             // a field of the same name.
-            var property = t.GetProperty(name, pub);
+            var property = t.GetProperty(name, flags);
             var value = property?.GetValue(obj);
-            if (value is null) value = t.GetField(name, pub)?.GetValue(obj);
+            if (value is null) value = t.GetField(name, flags)?.GetValue(obj);
             return value;
         }
         catch { return null; }
@@ -2504,9 +2504,9 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
     {
         try
         {
-            const BindingFlags f = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
-            var value = t.GetProperty(name, f)?.GetValue(null);
-            value ??= t.GetField(name, f)?.GetValue(null);
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+            var value = t.GetProperty(name, flags)?.GetValue(null);
+            value ??= t.GetField(name, flags)?.GetValue(null);
             return value;
         }
         catch { return null; }
