@@ -25,8 +25,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             _portraitFade.alpha = 1f;
             return;
         }
-        const float Fade = TransitionSeconds;
-        float t = Mathf.Clamp01((Time.unscaledTime - _transitionStart) / Fade);
+        float t = Mathf.Clamp01((Time.unscaledTime - _transitionStart) / TransitionSeconds);
         // Smoothstep easing: t = 0.25 gives 0.15625 and t = 0.5 gives 0.5. Alpha rises from 0.35
         // to 1.
         float eased = t * t * (3f - 2f * t);

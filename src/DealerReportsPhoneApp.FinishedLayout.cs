@@ -6,8 +6,6 @@ using UnityEngine.UI;
 using Il2CppInterop.Runtime;
 using System;
 using System.Text.Json;
-using Tex = UnityEngine.Texture2D;
-using Sp = UnityEngine.Sprite;
 
 namespace NightlyDealerReports
 {

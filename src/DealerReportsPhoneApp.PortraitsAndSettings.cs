@@ -147,7 +147,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         // must stay after the Button call above.
         _heroName = _buttons["NDR.DealerPicker"].Label;
 
-        _heroIndex = Text("DealerReports.HeroIndex", "", _portraitHero.transform, TransitionSeconds, 0.76f, 152f, 23f, 17, Muted, FontStyle.Normal, TextAnchor.MiddleCenter);
+        _heroIndex = Text("DealerReports.HeroIndex", "", _portraitHero.transform, 0.24f, 0.76f, 152f, 23f, 17, Muted, FontStyle.Normal, TextAnchor.MiddleCenter);
         _heroDots = Text("DealerReports.HeroDots", "", _portraitHero.transform, 0.34f, 0.66f, 176f, 15f, 18, Lime, FontStyle.Bold, TextAnchor.MiddleCenter);
         _heroNew = Text("DealerReports.HeroNew", "", _portraitHero.transform, 0.740f, 0.975f, 155f, 27f, 16, Lime, FontStyle.Bold, TextAnchor.MiddleRight);
 
