@@ -2377,11 +2377,11 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
             string path = Path.Combine(_folder, "config.json");
             if (File.Exists(path))
             {
-                string ini = File.ReadAllText(path);
-                _settings = JsonSerializer.Deserialize<Settings>(ini, _json) ?? new();
+                string json = File.ReadAllText(path);
+                _settings = JsonSerializer.Deserialize<Settings>(json, _json) ?? new();
                 // Unknown retention values fall back to 30.
                 if (_settings.HistoryRetentionDays is not (0 or 7 or 14 or 30 or 100)) _settings.HistoryRetentionDays = 30;
-                using var doc = JsonDocument.Parse(ini);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
                 // Migration runs only when CadenceHours is absent from the stored file. An old
                 // daily schedule becomes 24 h; otherwise the old interval maps to the closest
@@ -2548,14 +2548,14 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
         if (count >= 0)
         {
             // Use the typed indexer only; never synthesize non-existent slots.
-            var item = collection.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
+            var indexer = collection.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
                 .FirstOrDefault(m => m.Name == "get_Item" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(int));
-            if (item is not null)
+            if (indexer is not null)
             {
                 for (int i = 0; i < count; i++)
                 {
                     object? value = null;
-                    try { value = item.Invoke(collection, new object[] { i }); } catch { }
+                    try { value = indexer.Invoke(collection, new object[] { i }); } catch { }
                     if (value is not null) yield return value;
                 }
                 yield break;
