@@ -207,10 +207,10 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
 
     private void BuildHeader(Transform parent)
     {
-        var rule = S1API.UI.UIFactory.Panel("DealerReports.Header", parent, new Color(0.005f, 0.04f, 0.045f, 0.90f));
-        PinTop(rule, 0, 110, 0f);
-        Outline(rule, DividerColor);
-        var leaf = S1API.UI.UIFactory.Panel("DealerReports.LeafBrand", rule.transform, new Color(0.02f, 0.13f, 0.095f, 1f));
+        var header = S1API.UI.UIFactory.Panel("DealerReports.Header", parent, new Color(0.005f, 0.04f, 0.045f, 0.90f));
+        PinTop(header, 0, 110, 0f);
+        Outline(header, DividerColor);
+        var leaf = S1API.UI.UIFactory.Panel("DealerReports.LeafBrand", header.transform, new Color(0.02f, 0.13f, 0.095f, 1f));
         Place(leaf, 0.024f, 0.185f, 9f, 91f);
         var brandImage = leaf.GetComponent<Image>();
         if (brandImage != null)
@@ -221,13 +221,13 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             brandImage.raycastTarget = false;
         }
         Outline(leaf, BrightTeal);
-        Text("DealerReports.Header1", "DealerReports", rule.transform, 0.205f, 0.87f, 11f, 42f, 36, White, FontStyle.Bold, TextAnchor.MiddleLeft);
-        Text("DealerReports.Header2", "SALES DASHBOARD", rule.transform, 0.205f, 0.88f, 51f, 37f, 21, BrightTeal, FontStyle.Bold, TextAnchor.MiddleLeft);
+        Text("DealerReports.Header1", "DealerReports", header.transform, 0.205f, 0.87f, 11f, 42f, 36, White, FontStyle.Bold, TextAnchor.MiddleLeft);
+        Text("DealerReports.Header2", "SALES DASHBOARD", header.transform, 0.205f, 0.88f, 51f, 37f, 21, BrightTeal, FontStyle.Bold, TextAnchor.MiddleLeft);
         // The third and fourth values sum to 91 for every i (78+13, 66+25, 54+37, 42+49), so the
         // four bars share one edge and step up in size.
         for (int i = 0; i < 4; i++)
         {
-            var bar = S1API.UI.UIFactory.Panel("DealerReports.Signal." + i, rule.transform, Lime);
+            var bar = S1API.UI.UIFactory.Panel("DealerReports.Signal." + i, header.transform, Lime);
             Place(bar, 0.882f + 0.023f * i, 0.899f + 0.023f * i, 78f - i * 12f, 13f + i * 12f);
             DisableBackgroundRaycast(bar);
         }
@@ -283,7 +283,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             bool selected = (int)_tab == i;
             SetState(ids[i], selected, labels[i], selected ? Lime : Off);
             // The selected tab gets Navy text on a Lime button.
-            if (_buttons.TryGetValue(ids[i], out var button)) button.Item2.color = selected ? Navy : White;
+            if (_buttons.TryGetValue(ids[i], out var button)) button.Label.color = selected ? Navy : White;
             if (_outlines.TryGetValue(ids[i], out var outline)) outline.effectColor = selected ? Lime : DividerColor;
         }
     }
@@ -310,7 +310,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         _lowStockNew = Text("DealerReports.StockNew", "", _summaryStockCard.transform, 0.77f, 0.965f, 11f, 32f, 18, Lime, FontStyle.Bold, TextAnchor.MiddleCenter);
         Button("NDR.OverviewStockOpen", _summaryStockCard.transform, 0.83f, 0.97f, 87f, 52f, 30, () => { _tab = ActiveTab.Inventory; _dealerMenuExpanded = false; ApplySelectedTab(); }, Lime);
         // The button's label is replaced with a single arrow glyph.
-        if (_buttons.TryGetValue("NDR.OverviewStockOpen", out var openStock)) openStock.Item2.text = "›";
+        if (_buttons.TryGetValue("NDR.OverviewStockOpen", out var openStock)) openStock.Label.text = "›";
     }
     private void BuildInventoryTab(Transform parent)
     {

@@ -190,13 +190,13 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         {
             string product = ExtractProductName(entries[i]);
             _knownProductIcons.TryGetValue(_selectedDealerKey + "\x1F" + product, out var icon);
-            var producted = UIFactory.Panel("DealerReports.SoldRow." + summaryTab + "." + i, card.transform, RowInk);
+            var soldRow = UIFactory.Panel("DealerReports.SoldRow." + summaryTab + "." + i, card.transform, RowInk);
             // Rows are 57 px apart starting at 58. With 3 entries, dynamicHeight = 60 + 171 = 231.
-            Place(producted, 0.045f, 0.955f, 58f + i * 57f, 51f);
-            Outline(producted, DividerColor);
-            DisableBackgroundRaycast(producted); rows.Add(producted);
-            DrawItemIcon(producted.transform, "Sold." + summaryTab + "." + i, icon, 0.02f, 0.15f, 4f, 44f);
-            Text("DealerReports.SoldText", entries[i], producted.transform, 0.18f, 0.98f, 4f, 44f, 21,
+            Place(soldRow, 0.045f, 0.955f, 58f + i * 57f, 51f);
+            Outline(soldRow, DividerColor);
+            DisableBackgroundRaycast(soldRow); rows.Add(soldRow);
+            DrawItemIcon(soldRow.transform, "Sold." + summaryTab + "." + i, icon, 0.02f, 0.15f, 4f, 44f);
+            Text("DealerReports.SoldText", entries[i], soldRow.transform, 0.18f, 0.98f, 4f, 44f, 21,
                 White, FontStyle.Bold, TextAnchor.MiddleLeft);
         }
         float dynamicHeight = 60f + entries.Count * 57f;
@@ -204,12 +204,12 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         {
             // The divider sits 3 px below the rows and the payout 9 px below that. The extra 99 px
             // holds the 84 px payout.
-            float r = dynamicHeight + 3f;
-            SetLayoutHeight(card, r + 99f);
+            float dividerTop = dynamicHeight + 3f;
+            SetLayoutHeight(card, dividerTop + 99f);
             if (_summaryDivider != null)
-                Place(_summaryDivider, 0.055f, 0.945f, r, 2f);
+                Place(_summaryDivider, 0.055f, 0.945f, dividerTop, 2f);
             if (_summaryPayout != null)
-                Place(_summaryPayout.gameObject, 0.055f, 0.945f, r + 9f, 84f);
+                Place(_summaryPayout.gameObject, 0.055f, 0.945f, dividerTop + 9f, 84f);
         }
         else
             SetLayoutHeight(card, dynamicHeight + 13f);
@@ -336,7 +336,6 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             Text("DealerReports.InventoryUnits", allKnown ? groupUnits + " units" : "Unknown unit count",
                 row.transform, 0.21f, 0.69f, 37f, 27f, 22, low ? Gold : BrightTeal,
                 FontStyle.Bold, TextAnchor.MiddleLeft);
-            string key = product;
             // currentRows.Count is read after this row was added, so ids start at 1, or at 2 when
             // the empty panel is present.
             string buttonId = "NDR.Expand." + (summaryTab ? "Summary" : "Details") + "." + currentRows.Count;
@@ -345,7 +344,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
                 // HashSet.Add returns false when the product is already expanded, so this toggles
                 // it. Both signatures are cleared because the expanded set is shared by the
                 // summary and detail cards.
-                if (!_expandedProducts.Add(key)) _expandedProducts.Remove(key);
+                if (!_expandedProducts.Add(product)) _expandedProducts.Remove(product);
                 _inventorySignature = _summaryInventorySignature = "";
             }, accent);
             if (_buttons.TryGetValue(buttonId, out var toggle))

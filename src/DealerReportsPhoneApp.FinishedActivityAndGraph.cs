@@ -647,7 +647,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         // fail on the next update.
         _finishedInventoryRevision = _finishedActivityRevision =
             _finishedGraphRevision = -1;
-        _finishedInventSignature = _finishedActivitySignature =
+        _finishedInventorySignature = _finishedActivitySignature =
             _finishedGraphDealer = _finishedGraphRange = "";
         _finishedAuthoredTimeX.Clear();
         _finishedWidth = _finishedHeight = -1f;

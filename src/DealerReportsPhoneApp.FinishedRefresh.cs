@@ -108,8 +108,8 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     {
         if (_finishedInventoryContent == null || _finishedInventoryTemplate == null) return;
         var signature = $"{_selectedDealerKey}/{mod.DashboardRevision}";
-        if (signature == _finishedInventSignature) return;
-        _finishedInventSignature = signature;
+        if (signature == _finishedInventorySignature) return;
+        _finishedInventorySignature = signature;
         _finishedInventoryRevision = mod.DashboardRevision;
         foreach (var old in _finishedInventoryInstances)
             if (old != null) UnityEngine.Object.Destroy(old);

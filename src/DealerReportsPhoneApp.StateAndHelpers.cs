@@ -47,7 +47,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     private int _customDailyRange = 7;
     private float _customWidth = -1f, _customHeight = -1f;
     private readonly Dictionary<string, GameObject> _customObjects = new(StringComparer.Ordinal);
-    private readonly Dictionary<DealerReportsPhoneApp.CustomTab, (Button Button, Sprite Normal, Sprite Active)> _customNav = new();
+    private readonly Dictionary<CustomTab, (Button Button, Sprite Normal, Sprite Active)> _customNav = new();
     private readonly List<GameObject> _customChartObjects = new();
     private readonly List<Button> _customRangeButtons = new();
     private string _customChartDealer = "";
@@ -61,7 +61,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     private readonly List<GameObject> _finishedActivityInstances = new();
     private readonly List<GameObject> _finishedExtraBars = new();
     private readonly List<GameObject> _finishedExtraLabels = new();
-    private string _finishedInventSignature = "";
+    private string _finishedInventorySignature = "";
     private string _finishedActivitySignature = "";
     private string _finishedGraphDealer = "";
     private int _finishedInventoryRevision = -1, _finishedActivityRevision = -1, _finishedGraphRevision = -1;
@@ -251,7 +251,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         r.offsetMin = new Vector2(0f, -top - height); r.offsetMax = new Vector2(0f, -top);
     }
 
-    private UnityEngine.UI.Text DataRow(Transform parent, string label, float top, float h, Color color)
+    private Text DataRow(Transform parent, string label, float top, float h, Color color)
     {
         GameObject row = UIFactory.Panel("DealerReports.DataRow." + label, parent, RowInk);
         Place(row, .04f, .96f, top, h);
@@ -268,7 +268,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
         // Best fit lets long captions shrink down to 15 pt, but never grow above the requested
         // size.
         label.color = White; label.resizeTextForBestFit = true; label.resizeTextMinSize = 15; label.resizeTextMaxSize = fontSize;
-        if (borderColor.HasValue) { Outline o = Outline(b.gameObject, borderColor.Value); _outlines[id] = o; }
+        if (borderColor.HasValue) _outlines[id] = Outline(b.gameObject, borderColor.Value);
         // Every click runs a full Refresh after its action, so labels and tints show the new state
         // immediately.
         ButtonUtils.AddListener(b, () => { callback(); Refresh(); });

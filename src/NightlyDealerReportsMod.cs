@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -331,7 +330,7 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
         {
             // The native pointers are compared, not the managed wrappers. Two wrappers of one
             // IL2CPP object are different references.
-            if (_nativeSaveCompleted != null && ((Il2CppObjectBase)_nativeSaveCompleted).Pointer == ((Il2CppObjectBase)completeEvent).Pointer) return;
+            if (_nativeSaveCompleted != null && _nativeSaveCompleted.Pointer == completeEvent.Pointer) return;
         }
         catch
         {
@@ -763,10 +762,10 @@ public sealed partial class NightlyDealerReportsMod : MelonMod
                 // A fully offset bucket remains a flat 0.0; never create an
                 // invisible or negative bar. Older unresolved positive hours
                 // retain their earlier order for a partial offset.
-                for (int oldest = 23; oldest >= 0 && remaining > 0m; oldest--)
+                for (int index = 23; index >= 0 && remaining > 0m; index--)
                 {
-                    decimal take = Math.Min(positiveByIndex[oldest], remaining);
-                    positiveByIndex[oldest] -= take;
+                    decimal take = Math.Min(positiveByIndex[index], remaining);
+                    positiveByIndex[index] -= take;
                     remaining -= take;
                 }
             }
