@@ -101,11 +101,10 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             new UnityEngine.Vector2(230f, 26f));
         foreach (var range in new[] { 7, 14, 30, 100 })
         {
-            var buttonRange = range;
             var x = range switch { 7 => -83f, 14 => -28f, 30 => 28f, _ => 83f };
             var button = SmallCustomButton("NDR.GraphDays" + range, range + "D",
                 _customDailyRangeGroup.transform, new UnityEngine.Vector2(x, 0), new UnityEngine.Vector2(52f, 24f),
-                () => { _customDailyRange = buttonRange; _customHistoryOffset = 0; _customChartSignature = -1; });
+                () => { _customDailyRange = range; _customHistoryOffset = 0; _customChartSignature = -1; });
             _customRangeButtons.Add(button);
         }
 

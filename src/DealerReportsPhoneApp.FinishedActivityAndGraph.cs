@@ -172,7 +172,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
 
                 // Stolen items are laid out five per details row, rounding up: 7 items give (7 +
                 // 4) / 5 = 2 rows.
-                var detailsStageCount = hasItems
+                var detailsRowCount = hasItems
                     ? (robbery.Items!.Count + 4) / 5
                     : 0;
                 if (details != null && hasItems)
@@ -181,32 +181,32 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
                     // placed 130 lower.
                     ConfigureRobberySlotRow(
                         details, robbery.Items, 0, mod, robbery);
-                    for (var stage = 1; stage < detailsStageCount; stage++)
+                    for (var detailsRow = 1; detailsRow < detailsRowCount; detailsRow++)
                     {
-                        var stageObject = UnityEngine.Object.Instantiate(
+                        var detailsRowObject = UnityEngine.Object.Instantiate(
                             details.gameObject, instance.transform, false);
-                        stageObject.name =
+                        detailsRowObject.name =
                             "DealerReports.RobberyDetailsRow" +
-                            (stage + 1).ToString();
-                        var stageRect =
-                            stageObject.GetComponent<RectTransform>();
+                            (detailsRow + 1).ToString();
+                        var detailsRowRect =
+                            detailsRowObject.GetComponent<RectTransform>();
                         var first = details.GetComponent<RectTransform>()
                             .anchoredPosition;
-                        stageRect.anchoredPosition = new Vector2(
+                        detailsRowRect.anchoredPosition = new Vector2(
                             first.x,
-                            first.y - 130f * stage);
+                            first.y - 130f * detailsRow);
                         // Only the first details row keeps the "stolen items" heading.
                         var oldLabel = FindFinishedChild(
-                            stageObject.transform, "StolenItemsText");
+                            detailsRowObject.transform, "StolenItemsText");
                         if (oldLabel != null)
                             oldLabel.gameObject.SetActive(false);
                         ConfigureRobberySlotRow(
-                            stageObject.transform,
+                            detailsRowObject.transform,
                             robbery.Items,
-                            stage * 5,
+                            detailsRow * 5,
                             mod,
                             robbery);
-                        stageObject.SetActive(expanded);
+                        detailsRowObject.SetActive(expanded);
                     }
                 }
 
@@ -235,7 +235,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
                 // Expanded height grows 130 per extra details row, so 7 items give 240 + 130 =
                 // 370. These heights must match the template layout or entries overlap.
                 y += expanded
-                    ? 240f + 130f * (detailsStageCount - 1)
+                    ? 240f + 130f * (detailsRowCount - 1)
                     : 135f;
             }
         }
@@ -582,8 +582,8 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
                     var barCenter = bar.anchoredPosition.x +
                         bar.sizeDelta.x * 0.5f;
                     var containerX = _finishedGraphLabels.anchoredPosition.x;
-                    var labelY = _finishedAuthoredTimeX.TryGetValue(
-                        0, out var baseX) ? baseX.y : 10f;
+                    var labelY = _finishedAuthoredTimePositions.TryGetValue(
+                        0, out var basePosition) ? basePosition.y : 10f;
                     labelRect.anchoredPosition = new Vector2(
                         barCenter - containerX, labelY);
                 }
@@ -649,7 +649,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
             _finishedGraphRevision = -1;
         _finishedInventorySignature = _finishedActivitySignature =
             _finishedGraphDealer = _finishedGraphRange = "";
-        _finishedAuthoredTimeX.Clear();
+        _finishedAuthoredTimePositions.Clear();
         _finishedWidth = _finishedHeight = -1f;
         _finishedMaxHoldDirection = 0;
         _finishedMaxHoldRepeated = false;

@@ -238,14 +238,14 @@ namespace NightlyDealerReports
                     _finishedGraphLabels = FinishedRect("HourLabels");
                     _finishedBarTemplate = FinishedRect("GraphBar01");
                     _finishedTimeTemplate = FinishedRect("GraphTime01");
-                    _finishedAuthoredTimeX.Clear();
+                    _finishedAuthoredTimePositions.Clear();
                     // Authored positions of GraphTime01 to GraphTime10 are stored under keys 0 to
                     // 9. Labels absent from the scene leave gaps in the keys rather than failing.
                     for (int t = 0; t < 10; t++)
                     {
                         string timeName = "GraphTime" + (t + 1).ToString("00");
                         RectTransform time = FinishedRect(timeName);
-                        if (time != null) _finishedAuthoredTimeX[t] = time.anchoredPosition;
+                        if (time != null) _finishedAuthoredTimePositions[t] = time.anchoredPosition;
                     }
                     _finishedInventoryTemplate = Finished("ProductHeader");
                     _finishedActivityTemplate = Finished("ActivityTransactionHeader");

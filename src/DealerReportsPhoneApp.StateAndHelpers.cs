@@ -66,7 +66,7 @@ public sealed partial class DealerReportsPhoneApp : PhoneApp
     private string _finishedGraphDealer = "";
     private int _finishedInventoryRevision = -1, _finishedActivityRevision = -1, _finishedGraphRevision = -1;
     private string _finishedGraphRange = "";
-    private readonly Dictionary<int, Vector2> _finishedAuthoredTimeX = new();
+    private readonly Dictionary<int, Vector2> _finishedAuthoredTimePositions = new();
 
     private readonly Dictionary<string, (Button Button, Text Label)> _buttons = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Outline> _outlines = new(StringComparer.Ordinal);
